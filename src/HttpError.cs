@@ -1,0 +1,14 @@
+using System;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Net.WebSockets;
+
+namespace Snout {
+    sealed class HttpError : Exception {
+        public int Status { get; private set; }
+        /// <summary>
+        /// Status carries the HTTP status code to answer with; the message is the error text.
+        /// </summary>
+        public HttpError(int status, string message) : base(message) { Status = status; }
+    }
+}
