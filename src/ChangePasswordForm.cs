@@ -63,15 +63,18 @@ namespace Snout
             close.Click += delegate { Close(); };
 
             Label currentCaption = Caption("Current password", 90);
-            _current = new FieldBox("Your current password", true);
+            _current = new FieldBox("Your current password", false);
+            _current.Input.UseSystemPasswordChar = true;
             _current.SetBounds(24, 110, ClientSize.Width - 48, 44);
 
             Label nextCaption = Caption("New password", 168);
-            _next = new FieldBox("At least 10 characters", true);
+            _next = new FieldBox("At least 10 characters", false);
+            _next.Input.UseSystemPasswordChar = true;
             _next.SetBounds(24, 188, ClientSize.Width - 48, 44);
 
             Label confirmCaption = Caption("Repeat new password", 246);
-            _confirm = new FieldBox("Type it again", true);
+            _confirm = new FieldBox("Type it again", false);
+            _confirm.Input.UseSystemPasswordChar = true;
             _confirm.SetBounds(24, 266, ClientSize.Width - 48, 44);
 
             _message = new Label

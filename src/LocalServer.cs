@@ -16,10 +16,18 @@ namespace Snout
         /// <summary>
         /// The serializer and every list in the store are shared across pool threads; all store
         /// access after startup goes through Dispatch's lock on Sync, which serializes requests one
-        /// at a time.
+        /// at a time. MaxJsonLength is lifted off its default of about 2 M characters: a store
+        /// holding media passes that soon, and one media answer holds up to 1.4 M characters.
         /// </summary>
-        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private static readonly object Sync = new object();
+
+        /// <summary>
+        /// Calls live in memory only and end with the process. The records keep every signal;
+        /// CallView cuts each down to what one asker sees. _callSeq numbers the signals.
+        /// </summary>
+        private static readonly List<CallDto> Calls = new List<CallDto>();
+        private static long _callSeq;
 
         private static TcpListener _listener;
         private static Thread _thread;
@@ -167,6 +175,7 @@ namespace Snout
             if (store.Messages == null) store.Messages = new List<ServerMessage>();
             if (store.Tokens == null) store.Tokens = new Dictionary<string, string>();
             if (store.Read == null) store.Read = new Dictionary<string, long>();
+            if (store.Media == null) store.Media = new List<ServerMedia>();
 
             // A server with nobody on it is a dead end: there is no one
             // to write to and no one to ask. Seed one account this
@@ -372,9 +381,9 @@ namespace Snout
                 int.TryParse(lengthText, out contentLength);
             }
 
-            // The largest Snout request is one message of 4000 characters;
-            // a body announced far beyond that is not a Snout request.
-            if (contentLength > 256 * 1024)
+            // The largest Snout request is a media upload: 1 MB before Base64,
+            // about 1.4 MB after it; a body announced beyond 2 MB is not a Snout request.
+            if (contentLength > 2 * 1024 * 1024)
             {
                 return false;
             }
@@ -579,12 +588,94 @@ namespace Snout
                 {
                     int.TryParse(query["limit"], out limit);
                 }
-                return MessagesFor(me, chatId, before, Math.Max(1, Math.Min(200, limit)));
+                return MessagesFor(me, chatId, before, Math.Max(1, Math.Min(200, limit)), null);
+            }
+
+            if (method == "GET" && path == "/api/search")
+            {
+                string chatId = query.ContainsKey("chatId") ? query["chatId"] : string.Empty;
+                string search = query.ContainsKey("q") ? query["q"].Trim() : string.Empty;
+                if (search.Length == 0)
+                {
+                    throw new HttpError(400, "Type a word or phrase to search for.");
+                }
+                long before = 0;
+                if (query.ContainsKey("before"))
+                {
+                    long.TryParse(query["before"], out before);
+                }
+                // Pages of 60, the default page of /api/messages.
+                return MessagesFor(me, chatId, before, 60, search);
             }
 
             if (method == "POST" && path == "/api/messages")
             {
                 return SendMessage(me, input);
+            }
+
+            if (method == "POST" && path == "/api/message")
+            {
+                return ChangeMessage(me, input);
+            }
+
+            if (method == "POST" && path == "/api/media")
+            {
+                return UploadMedia(input);
+            }
+
+            if (method == "GET" && path == "/api/media-library")
+            {
+                string kind = query.ContainsKey("kind") ? query["kind"] : string.Empty;
+                List<MediaDto> items = new List<MediaDto>();
+                // Newest first, and without Data: the picker fetches each tile by itself.
+                for (int i = _store.Media.Count - 1; i >= 0; i--)
+                {
+                    ServerMedia media = _store.Media[i];
+                    if (media.Kind == kind)
+                    {
+                        items.Add(new MediaDto { Id = media.Id, Kind = media.Kind, Name = media.Name });
+                    }
+                }
+                return new MediaLibrary { Items = items };
+            }
+
+            if (method == "GET" && path == "/api/media")
+            {
+                ServerMedia media = FindMedia(query.ContainsKey("id") ? query["id"] : string.Empty);
+                if (media == null)
+                {
+                    throw new HttpError(404, "That media is not on this server.");
+                }
+                return new MediaDto { Id = media.Id, Kind = media.Kind, Name = media.Name, Data = media.Data };
+            }
+
+            if (method == "POST" && path == "/api/call")
+            {
+                return CallAction(me, input);
+            }
+
+            if (method == "GET" && path == "/api/call")
+            {
+                long after = 0;
+                if (query.ContainsKey("after"))
+                {
+                    long.TryParse(query["after"], out after);
+                }
+                return CallView(me, FindCall(me, query.ContainsKey("id") ? query["id"] : string.Empty), after);
+            }
+
+            if (method == "GET" && path == "/api/calls")
+            {
+                List<CallDto> calls = new List<CallDto>();
+                foreach (CallDto call in Calls)
+                {
+                    if ((call.CallerId == me.Id || call.CalleeId == me.Id)
+                        && (call.Status == "ringing" || call.Status == "accepted"))
+                    {
+                        calls.Add(CallView(me, call, long.MaxValue));
+                    }
+                }
+                return new CallsResult { Calls = calls };
             }
 
             if (method == "GET" && path == "/api/sync")
@@ -848,9 +939,10 @@ namespace Snout
         /// <summary>
         /// Pages backwards: before is an exclusive Seq bound, and 0 means the newest. Only the
         /// newest limit messages below it are kept, in ascending order. For 130 matches and a limit
-        /// of 60, the newest 60 come back with HasMore set.
+        /// of 60, the newest 60 come back with HasMore set. A search, when given, keeps only
+        /// messages not deleted whose text holds it, ignoring case.
         /// </summary>
-        private static MessageListResult MessagesFor(ServerUser me, string chatId, long before, int limit)
+        private static MessageListResult MessagesFor(ServerUser me, string chatId, long before, int limit, string search)
         {
             ServerChat chat = FindChat(chatId);
             if (chat == null || !chat.Members.Contains(me.Id))
@@ -866,6 +958,11 @@ namespace Snout
                     continue;
                 }
                 if (before > 0 && message.Seq >= before)
+                {
+                    continue;
+                }
+                if (search != null
+                    && (message.Deleted || message.Text.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0))
                 {
                     continue;
                 }
@@ -890,22 +987,28 @@ namespace Snout
         private static MessageDto SendMessage(ServerUser me, Dictionary<string, object> input)
         {
             string chatId = Required(input, "ChatId");
-            // Trimmed before the checks, so whitespace alone is rejected and the 4000 limit counts
-            // the trimmed text.
-            string text = Required(input, "Text").Trim();
-            if (text.Length == 0)
-            {
-                throw new HttpError(400, "A message cannot be empty.");
-            }
-            if (text.Length > 4000)
-            {
-                throw new HttpError(400, "That message is too long (4000 characters maximum).");
-            }
+            // The client sends an empty MediaId and ReplyToId when there is none.
+            string mediaId = Optional(input, "MediaId");
+            string replyToId = Optional(input, "ReplyToId");
+            string text = MessageText(input, mediaId.Length > 0);
 
             ServerChat chat = FindChat(chatId);
             if (chat == null || !chat.Members.Contains(me.Id))
             {
                 throw new HttpError(404, "That chat does not exist.");
+            }
+            if (mediaId.Length > 0 && FindMedia(mediaId) == null)
+            {
+                throw new HttpError(404, "That media is not on this server.");
+            }
+            // A reply answers a message of the same chat only.
+            if (replyToId.Length > 0)
+            {
+                ServerMessage answered = FindMessage(replyToId);
+                if (answered == null || answered.ChatId != chatId)
+                {
+                    throw new HttpError(404, "The message you replied to does not exist.");
+                }
             }
 
             ServerMessage message = new ServerMessage
@@ -916,7 +1019,9 @@ namespace Snout
                 SenderId = me.Id,
                 SenderName = me.DisplayName,
                 Text = text,
-                At = NowMs()
+                At = NowMs(),
+                MediaId = mediaId.Length > 0 ? mediaId : null,
+                ReplyToId = replyToId.Length > 0 ? replyToId : null
             };
             _store.Messages.Add(message);
 
@@ -929,15 +1034,108 @@ namespace Snout
         }
 
         /// <summary>
-        /// Returns messages newer than since from the user's chats, at most 400, in stored order.
-        /// Seq in the result is the server's current counter even when the list was capped at 400.
+        /// Trimmed before the checks, so whitespace alone is rejected and the 4000 limit counts the
+        /// trimmed text. Only a message with media may have no text.
+        /// </summary>
+        private static string MessageText(Dictionary<string, object> input, bool hasMedia)
+        {
+            string text = Optional(input, "Text").Trim();
+            if (text.Length == 0 && !hasMedia)
+            {
+                throw new HttpError(400, "A message cannot be empty.");
+            }
+            if (text.Length > 4000)
+            {
+                throw new HttpError(400, "That message is too long (4000 characters maximum).");
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// Edits or deletes one of my messages. Either takes a fresh UpdatedSeq from the store's
+        /// counter, so the next sync of every member carries the changed message.
+        /// </summary>
+        private static MessageDto ChangeMessage(ServerUser me, Dictionary<string, object> input)
+        {
+            string action = Required(input, "Action");
+            ServerMessage message = FindMessage(Required(input, "Id"));
+            ServerChat chat = message != null ? FindChat(message.ChatId) : null;
+            if (chat == null || !chat.Members.Contains(me.Id))
+            {
+                throw new HttpError(404, "That message does not exist.");
+            }
+            if (message.SenderId != me.Id)
+            {
+                throw new HttpError(403, "You can only change your own messages.");
+            }
+
+            if (action == "edit")
+            {
+                message.Text = MessageText(input, !string.IsNullOrEmpty(message.MediaId));
+                message.Edited = true;
+            }
+            else if (action == "delete")
+            {
+                message.Text = string.Empty;
+                message.MediaId = null;
+                message.Deleted = true;
+            }
+            else
+            {
+                throw new HttpError(400, "Unknown message action.");
+            }
+
+            message.UpdatedSeq = ++_store.Seq;
+            SaveStore();
+            return PublicMessage(message);
+        }
+
+        private static MediaDto UploadMedia(Dictionary<string, object> input)
+        {
+            string data = Required(input, "Data");
+            string kind = Required(input, "Kind");
+            if (kind != "sticker" && kind != "gif")
+            {
+                throw new HttpError(400, "Media must be a sticker or a GIF.");
+            }
+            byte[] bytes;
+            try
+            {
+                bytes = Convert.FromBase64String(data);
+            }
+            catch (FormatException)
+            {
+                throw new HttpError(400, "That media could not be read.");
+            }
+            // The same 1 MB, before Base64, that the client checks.
+            if (bytes.Length > 1048576)
+            {
+                throw new HttpError(400, "Choose media smaller than 1 MB.");
+            }
+
+            ServerMedia media = new ServerMedia
+            {
+                Id = Guid.NewGuid().ToString("N"),
+                Kind = kind,
+                Name = Optional(input, "Name"),
+                Data = data
+            };
+            _store.Media.Add(media);
+            SaveStore();
+            return new MediaDto { Id = media.Id, Kind = media.Kind, Name = media.Name };
+        }
+
+        /// <summary>
+        /// Returns messages from the user's chats that are newer than since, or were edited or
+        /// deleted after it, at most 400, in stored order. Seq in the result is the server's
+        /// current counter even when the list was capped at 400.
         /// </summary>
         private static SyncResult SyncFor(ServerUser me, long since)
         {
             List<MessageDto> updates = new List<MessageDto>();
             foreach (ServerMessage message in _store.Messages)
             {
-                if (message.Seq <= since)
+                if (message.Seq <= since && message.UpdatedSeq <= since)
                 {
                     continue;
                 }
@@ -1023,6 +1221,126 @@ namespace Snout
         }
 
         // ------------------------------------------------------------
+        // Calls
+        // ------------------------------------------------------------
+
+        /// <summary>
+        /// A call goes from "ringing" to "accepted" or "declined", and ends as "ended", or as
+        /// "missed" when its caller hangs up before an answer. Only its two people act on it.
+        /// </summary>
+        private static CallDto CallAction(ServerUser me, Dictionary<string, object> input)
+        {
+            string action = Required(input, "Action");
+            if (action == "start")
+            {
+                string peerId = Required(input, "PeerId");
+                if (peerId == me.Id)
+                {
+                    throw new HttpError(400, "You cannot call yourself.");
+                }
+                if (FindUser(peerId) == null)
+                {
+                    throw new HttpError(404, "That person is not on this server.");
+                }
+                object video;
+                input.TryGetValue("Video", out video);
+                CallDto started = new CallDto
+                {
+                    Id = Guid.NewGuid().ToString("N"),
+                    CallerId = me.Id,
+                    CalleeId = peerId,
+                    Video = Convert.ToBoolean(video),
+                    Status = "ringing",
+                    Signals = new List<CallSignal>()
+                };
+                Calls.Add(started);
+                return CallView(me, started, long.MaxValue);
+            }
+
+            CallDto call = FindCall(me, Required(input, "Id"));
+            if (action == "accept" || action == "reject")
+            {
+                if (call.CalleeId != me.Id)
+                {
+                    throw new HttpError(403, "Only the person called can answer.");
+                }
+                // CallForm falls back to "end" on this 409.
+                if (call.Status != "ringing")
+                {
+                    throw new HttpError(409, "That call is no longer ringing.");
+                }
+                call.Status = action == "accept" ? "accepted" : "declined";
+            }
+            else if (action == "end")
+            {
+                // Ending a call that is already over changes nothing.
+                if (call.Status == "ringing" || call.Status == "accepted")
+                {
+                    call.Status = call.Status == "ringing" && call.CallerId == me.Id ? "missed" : "ended";
+                }
+            }
+            else if (action == "signal")
+            {
+                string signal = Required(input, "Signal");
+                if (call.Status != "ringing" && call.Status != "accepted")
+                {
+                    throw new HttpError(409, "That call has ended.");
+                }
+                call.Seq = ++_callSeq;
+                call.Signals.Add(new CallSignal { Seq = call.Seq, SenderId = me.Id, Signal = signal });
+            }
+            else
+            {
+                throw new HttpError(400, "Unknown call action.");
+            }
+            return CallView(me, call, long.MaxValue);
+        }
+
+        private static CallDto FindCall(ServerUser me, string callId)
+        {
+            foreach (CallDto call in Calls)
+            {
+                if (call.Id == callId && (call.CallerId == me.Id || call.CalleeId == me.Id))
+                {
+                    return call;
+                }
+            }
+            throw new HttpError(404, "That call does not exist.");
+        }
+
+        /// <summary>
+        /// The call as one of its people sees it: the peer is the other person, and Signals holds
+        /// the other person's signals past after (long.MaxValue gives none). Seq stays the newest
+        /// signal of the call, which CallForm keeps as its cursor.
+        /// </summary>
+        private static CallDto CallView(ServerUser me, CallDto call, long after)
+        {
+            string peerId = call.CallerId == me.Id ? call.CalleeId : call.CallerId;
+            ServerUser peer = FindUser(peerId);
+            List<CallSignal> signals = new List<CallSignal>();
+            foreach (CallSignal signal in call.Signals)
+            {
+                if (signal.SenderId != me.Id && signal.Seq > after)
+                {
+                    signals.Add(signal);
+                }
+            }
+            return new CallDto
+            {
+                Id = call.Id,
+                CallerId = call.CallerId,
+                CalleeId = call.CalleeId,
+                PeerId = peerId,
+                PeerName = peer != null ? peer.DisplayName : "Snout",
+                Video = call.Video,
+                Status = call.Status,
+                Seq = call.Seq,
+                Signals = signals,
+                IceServers = new object[0]
+            };
+        }
+
+        // ------------------------------------------------------------
         // Sessions and small helpers
         // ------------------------------------------------------------
 
@@ -1077,6 +1395,30 @@ namespace Snout
             return null;
         }
 
+        private static ServerMessage FindMessage(string id)
+        {
+            foreach (ServerMessage message in _store.Messages)
+            {
+                if (message.Id == id)
+                {
+                    return message;
+                }
+            }
+            return null;
+        }
+
+        private static ServerMedia FindMedia(string id)
+        {
+            foreach (ServerMedia media in _store.Media)
+            {
+                if (media.Id == id)
+                {
+                    return media;
+                }
+            }
+            return null;
+        }
+
         private static ServerUser FindUser(string id)
         {
             foreach (ServerUser user in _store.Users)
@@ -1112,8 +1454,14 @@ namespace Snout
             };
         }
 
+        /// <summary>
+        /// The media kind comes from the library item, and the reply's text and name from the
+        /// message answered as it stands now.
+        /// </summary>
         private static MessageDto PublicMessage(ServerMessage message)
         {
+            ServerMedia media = message.MediaId != null ? FindMedia(message.MediaId) : null;
+            ServerMessage answered = message.ReplyToId != null ? FindMessage(message.ReplyToId) : null;
             return new MessageDto
             {
                 Id = message.Id,
@@ -1122,6 +1470,14 @@ namespace Snout
                 SenderId = message.SenderId,
                 SenderName = message.SenderName,
                 Text = message.Text,
+                MediaId = message.MediaId,
+                MediaKind = media != null ? media.Kind : null,
+                ReplyToId = message.ReplyToId,
+                ReplyText = answered != null ? answered.Text : null,
+                ReplyName = answered != null ? answered.SenderName : null,
+                UpdatedSeq = message.UpdatedSeq,
+                Edited = message.Edited,
+                Deleted = message.Deleted,
                 At = message.At
             };
         }
@@ -1141,6 +1497,16 @@ namespace Snout
                 throw new HttpError(400, "The field " + key + " is required.");
             }
             return text;
+        }
+
+        /// <summary>
+        /// A field that may be left out: absent or null gives an empty string.
+        /// </summary>
+        private static string Optional(Dictionary<string, object> input, string key)
+        {
+            object value;
+            input.TryGetValue(key, out value);
+            return Convert.ToString(value);
         }
 
         private static Dictionary<string, string> ParseQuery(string text)
@@ -1278,7 +1644,7 @@ namespace Snout
         /// The same username always gets the same colour. For example "ab" hashes to 97*31+98 =
         /// 3105, and 3105 % 10 = 5, which picks "#FACC15".
         /// </summary>
-        private static string ColorFor(string seed)
+        internal static string ColorFor(string seed)
         {
             int hash = 0;
             foreach (char c in seed)

@@ -256,7 +256,7 @@ namespace Snout
 
         private void CheckServer()
         {
-            string server = "https://203.0.113.10:8788";
+            string server = _settings.ServerUrl;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string failure = null;
@@ -291,7 +291,7 @@ namespace Snout
             // Enter reaches this through AcceptButton as well as by clicking. The flag stops a
             // second request while one is still running.
             if (_busy) return;
-            string server = "https://203.0.113.10:8788";
+            string server = _settings.ServerUrl;
             string username = _username.Value.Trim();
             string password = _password.Value;
             string display = _display.Value.Trim();

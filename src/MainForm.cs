@@ -1372,6 +1372,12 @@ namespace Snout
                 _search.Input.SelectAll();
                 return true;
             }
+            if (keyData == (Keys.Control | Keys.N))
+            {
+                CloseDrawer();
+                OnNewChat(null, EventArgs.Empty);
+                return true;
+            }
             if (keyData == (Keys.Control | Keys.K))
             {
                 CloseDrawer();

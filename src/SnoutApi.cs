@@ -223,7 +223,7 @@ namespace Snout
 
         public List<CallDto> Calls() { return Request<CallsResult>("GET","/api/calls",null,true).Calls ?? new List<CallDto>(); }
         public CallDto Call(string id,long after) { return Request<CallDto>("GET","/api/call?id="+Uri.EscapeDataString(id)+"&after="+after,null,true); }
-        public CallDto CallAction(string action,string id,string peerId,bool video,string signal) { return Request<CallDto>("POST","/api/call",new Dictionary<string,object>{{"Action",action},{"Id",id},{"PeerId",peerId},{"Video",video},{"Signal",signal}},true); }
+        public CallDto CallAction(string action,string id,string peerId = null,bool video = false,string signal = null) { return Request<CallDto>("POST","/api/call",new Dictionary<string,object>{{"Action",action},{"Id",id},{"PeerId",peerId},{"Video",video},{"Signal",signal}},true); }
 
         T Request<T>(string method, string path, object body, bool auth)
         {
