@@ -219,7 +219,7 @@ namespace Snout
             };
 
             // Account footer: who you are + sign out.
-            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = Ui.Scale(62), BackColor = Ui.Panel };
+            Panel footer = new Panel { Dock = DockStyle.Bottom, Width = _listPanel.Width, Height = Ui.Scale(62), BackColor = Ui.Panel };
             footer.Paint += delegate(object sender, PaintEventArgs e)
             {
                 using (Pen pen = new Pen(Ui.Line, 1f))

@@ -20,12 +20,15 @@ namespace Snout
         private readonly CheckBox _closeToTray;
         private readonly CheckBox _notifications;
         private readonly Button[] _swatches = new Button[Accents.Length];
-        /// <summary>The chosen accent; an accent saved outside the swatches stays until one is clicked.</summary>
+        /// <summary>
+        /// The chosen accent. No saved accent means Snout's default, the first swatch; an accent
+        /// saved outside the swatches stays until one is clicked.
+        /// </summary>
         private string _accent;
 
         public SettingsForm(AppSettings settings)
         {
-            _accent = settings.Accent;
+            _accent = settings.Accent ?? Accents[0];
 
             Text = "Settings";
             FormBorderStyle = FormBorderStyle.None;
