@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Snout.Tests
+{
+    [Collection("server")]
+    public class MainWindowTests
+    {
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child)) yield return inner;
+            }
+        }
+
+        // Runs the window's message loop until the condition holds.
+        private static void WaitFor(Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(15);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "The window did not get there in time.");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        // The window lists the welcome chat, brings a new message in through sync with its unread
+        // count in the title, filters the list, and a session ended elsewhere signs it out.
+        [Fact]
+        public void ChatListSyncFilterAndSignOut()
+        {
+            SnoutApi api = TestServer.NewUser("win"), other = TestServer.NewUser("ola");
+            UserDto me = api.Me();
+            AppSettings settings = new AppSettings { ServerUrl = TestServer.Url, Token = api.Token, UserId = me.Id, Username = me.Username, TrayTipShown = true, CloseToTray = false };
+            using (MainForm form = new MainForm(settings, api))
+            {
+                form.Show();
+                ChatList list = All(form).OfType<ChatList>().Single();
+                WaitFor(() => list.Count == 1 && list.SelectedChat != null && list.SelectedChat.PeerUsername == "snout");
+
+                string chat = other.OpenChat(me.Id).Id;
+                other.Send(chat, "hello");
+                WaitFor(() => list.Count == 2 && form.Text == "Snout (1)");
+
+                All(list.Parent).OfType<FieldBox>().Single().Value = "ola";
+                Assert.Equal(1, list.Count);
+
+                new SnoutApi(TestServer.Url) { Token = api.Token }.Logout();
+                WaitFor(() => form.IsDisposed || !form.Visible);
+                Assert.True(form.SignOutRequested);
+                Assert.Null(settings.Token);
+            }
+        }
+    }
+}
