@@ -3,6 +3,10 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 
+// WinForms under Mono opens its X display once, on whichever test touches a form first; tests
+// running side by side on other threads can catch it half open.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Snout.Tests
 {
     /// <summary>
