@@ -921,6 +921,12 @@ namespace Snout
                 }
             }
 
+            // A sticker or GIF sent without text is previewed by its kind, as ChatPanel's reply
+            // bar does, and a deleted message as deleted.
+            string lastText = last != null ? last.Text : string.Empty;
+            if (last != null && last.Deleted) lastText = "Message deleted";
+            else if (last != null && lastText.Length == 0 && last.MediaId != null) lastText = PublicMessage(last).MediaKind;
+
             return new ChatDto
             {
                 Id = chat.Id,
@@ -929,7 +935,7 @@ namespace Snout
                 PeerName = peer != null ? peer.DisplayName : "Snout",
                 PeerUsername = peer != null ? peer.Username : "snout",
                 PeerColor = peer != null ? peer.Color : Palette[0],
-                LastText = last != null ? last.Text : string.Empty,
+                LastText = lastText,
                 LastAt = last != null ? last.At : chat.CreatedAt,
                 LastSenderId = last != null ? last.SenderId : string.Empty,
                 Unread = unread

@@ -59,6 +59,7 @@ namespace Snout.Tests
             MediaDto sticker = Upload(a, new byte[] { 1, 2, 3 }, "sticker");
             MessageDto sent = a.Send(chat, new OutgoingMessage { Text = "", MediaId = sticker.Id });
             Assert.Equal("sticker", sent.MediaKind);
+            Assert.Equal("sticker", b.Chats()[0].LastText);
 
             // A reply names a message of the same chat.
             string other = ChatOf(a, TestServer.NewUser("cid"));
@@ -87,6 +88,7 @@ namespace Snout.Tests
             MessageDto gone = b.Sync(sync.Seq).Messages.Single(m => m.Id == message.Id);
             Assert.True(gone.Deleted);
             Assert.Equal("", gone.Text);
+            Assert.Equal("Message deleted", b.Chats()[0].LastText);
         }
 
         [Fact]
