@@ -32,7 +32,8 @@ namespace Snout.Tests
         }
 
         // The window lists the welcome chat, brings a new message in through sync with its unread
-        // count in the title, filters the list, and a session ended elsewhere signs it out.
+        // count in the title, filters the list, and a session ended elsewhere signs it out, keeping
+        // the window's place.
         [Fact]
         public void ChatListSyncFilterAndSignOut()
         {
@@ -56,6 +57,9 @@ namespace Snout.Tests
                 WaitFor(() => form.IsDisposed || !form.Visible);
                 Assert.True(form.SignOutRequested);
                 Assert.Null(settings.Token);
+                // The window's place is kept for the next start.
+                Assert.NotEqual(int.MinValue, settings.WindowX);
+                Assert.True(settings.WindowWidth >= 940);
             }
         }
     }
