@@ -925,7 +925,7 @@ namespace Snout
             // bar does, and a deleted message as deleted.
             string lastText = last != null ? last.Text : string.Empty;
             if (last != null && last.Deleted) lastText = "Message deleted";
-            else if (last != null && lastText.Length == 0 && last.MediaId != null) lastText = PublicMessage(last).MediaKind;
+            else if (last != null && lastText.Length == 0 && last.MediaId != null) lastText = FindMedia(last.MediaId).Kind;
 
             return new ChatDto
             {
