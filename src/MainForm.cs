@@ -527,11 +527,16 @@ namespace Snout
             }
             if (messages.Count > 0)
             {
+                // A read mark reloads the chat list itself once it is stored, so the open chat
+                // shows no unread badge.
                 if (anyIncoming && _activeChatId != null)
                 {
                     MarkReadAsync(_activeChatId);
                 }
-                ReloadChatsAsync();
+                else
+                {
+                    ReloadChatsAsync();
+                }
             }
         }
 
@@ -543,7 +548,7 @@ namespace Snout
             // shows one tip. Here 90 is the length limit and 88 is the cut point before the
             // ellipsis.
             if ((DateTime.Now - _lastBalloon).TotalSeconds < 4) return;
-            string text = Ui.Preview(message.Text);
+            string text = Ui.Preview(string.IsNullOrEmpty(message.Text) ? message.MediaKind : message.Text);
             if (text.Length > 90) text = text.Substring(0, 88) + "…";
             _tray.BalloonTipTitle = message.SenderName ?? "New message";
             _tray.BalloonTipText = text;
@@ -821,6 +826,7 @@ namespace Snout
                 catch
                 {
                 }
+                SafeInvoke(delegate { ReloadChatsAsync(); });
             });
         }
 
@@ -967,6 +973,10 @@ namespace Snout
                 // the following list refresh from triggering a second load.
                 _chats.Insert(0, chat);
             }
+            // As in SelectChat, the unread count is cleared locally before the server confirms
+            // the read.
+            FindChat(chat.Id).Unread = 0;
+            MarkReadAsync(chat.Id);
             _activeChatId = chat.Id;
             _loadedChatId = chat.Id;
             _chatPanel.ShowChat(chat);

@@ -98,13 +98,20 @@ namespace Snout
         }
 
         /// <summary>
-        /// A message already shown (same Id) is replaced in place; any other goes at the end.
+        /// A message already shown (same Id) is replaced in place; any other goes in by Seq,
+        /// before the first row with a greater one, or at the end. One older than the oldest row
+        /// shown is left out: it comes with its page of earlier messages.
         /// </summary>
         public void Append(MessageDto message)
         {
             int index = IndexOf(message.Id);
             if (index >= 0) _rows[index] = Measure(message);
-            else _rows.Add(Measure(message));
+            else if (_rows.Count > 0 && message.Seq < _rows[0].Message.Seq) return;
+            else
+            {
+                int after = _rows.FindIndex(row => row.Message.Seq > message.Seq);
+                _rows.Insert(after < 0 ? _rows.Count : after, Measure(message));
+            }
             Refit();
         }
 

@@ -1,4 +1,7 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,6 +25,25 @@ namespace Snout.Tests
                 Assert.Equal("Ann", settings.DisplayName);
                 Assert.Equal("#8E6CEF", settings.Accent);
                 Assert.True(settings.AlwaysOnTop && settings.AutoStart && !settings.CloseToTray && !settings.Notifications);
+            }
+        }
+
+        // A message not shown yet goes to its place by Seq; one older than the oldest shown waits
+        // for its page; a shown one is replaced where it is.
+        [Fact]
+        public void MessagesKeepTheirOrderBySeq()
+        {
+            using (MessageList list = new MessageList())
+            {
+                list.SetMessages(new List<MessageDto> { new MessageDto { Id = "c", Seq = 3 }, new MessageDto { Id = "e", Seq = 5 } }, "me");
+                list.Append(new MessageDto { Id = "a", Seq = 1 });
+                list.Append(new MessageDto { Id = "d", Seq = 4 });
+                list.Append(new MessageDto { Id = "f", Seq = 6 });
+                list.Append(new MessageDto { Id = "e", Seq = 5, Text = "edited", Edited = true });
+                IList rows = (IList)typeof(MessageList).GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+                List<MessageDto> shown = rows.Cast<object>().Select(row => (MessageDto)row.GetType().GetField("Message").GetValue(row)).ToList();
+                Assert.Equal(new long[] { 3, 4, 5, 6 }, shown.Select(message => message.Seq));
+                Assert.Equal("edited", shown[2].Text);
             }
         }
     }

@@ -62,5 +62,32 @@ namespace Snout.Tests
                 Assert.True(settings.WindowWidth >= 940);
             }
         }
+
+        // A message into the open chat is marked read before the chat list comes back, so the
+        // list never shows it with a badge.
+        [Fact]
+        public void OpenChatStaysReadWhenAMessageArrives()
+        {
+            SnoutApi api = TestServer.NewUser("rea"), other = TestServer.NewUser("rob");
+            UserDto me = api.Me();
+            string chat = other.OpenChat(me.Id).Id;
+            other.Send(chat, "one");
+            AppSettings settings = new AppSettings { ServerUrl = TestServer.Url, Token = api.Token, UserId = me.Id, Username = me.Username, TrayTipShown = true, CloseToTray = false };
+            using (MainForm form = new MainForm(settings, api))
+            {
+                form.Show();
+                ChatList list = All(form).OfType<ChatList>().Single();
+                // The newest chat opens at the start and is marked read.
+                WaitFor(() => list.Count == 2 && list.SelectedChat != null && list.SelectedChat.Id == chat && api.Chats().Single(c => c.Id == chat).Unread == 0);
+                DateTime settled = DateTime.Now.AddSeconds(1);
+                WaitFor(() => DateTime.Now > settled);
+                string title = form.Text;
+
+                other.Send(chat, "two");
+                WaitFor(() => list.SelectedChat.LastText == "two");
+                Assert.Equal(0, list.SelectedChat.Unread);
+                Assert.Equal(title, form.Text);
+            }
+        }
     }
 }
