@@ -32,6 +32,10 @@ namespace Snout {
         private bool _initializing;
         private bool _ready;
         private bool _closed;
+        /// <summary>
+        /// Set by Finish, so media setup that is still awaiting stops once the call has ended.
+        /// </summary>
+        private bool _ended;
         private int _failures;
 
         public CallForm(SnoutApi api, string myId, CallDto call) {
@@ -104,20 +108,20 @@ namespace Snout {
         }
 
         private async void BeginMedia() {
-            if (_initializing || _closed) return;
+            if (_initializing || _closed || _ended) return;
             _initializing = true;
             _accept.Visible = false;
             _status.Text = "Opening microphone" + (_call.Video ? " and camera…" : "…");
             try {
                 MediaRuntime.Prepare();
                 var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(SettingsStore.DataDirectory, "call-webview"));
-                // Checked after each await because closing disposes the WebView, and continuing
-                // would add or configure a control on a form that is shutting down.
-                if (_closed) return;
+                // Checked after each await because closing or Finish disposes the WebView, and
+                // continuing would add or configure a control after the call has ended.
+                if (_closed || _ended) return;
                 _web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Ui.Canvas };
                 Controls.Add(_web); _web.BringToFront();
                 await _web.EnsureCoreWebView2Async(environment);
-                if (_closed) return;
+                if (_closed || _ended) return;
                 var core = _web.CoreWebView2;
                 core.Settings.AreDefaultContextMenusEnabled = false;
                 core.Settings.AreDevToolsEnabled = false;
@@ -140,7 +144,7 @@ namespace Snout {
                 core.WebMessageReceived += OnWebMessage;
                 core.Navigate("https://snout.call/call.html");
             } catch (Exception ex) {
-                if (!_closed) {
+                if (!_closed && !_ended) {
                     Finish((ex is WebView2RuntimeNotFoundException ? "Install Microsoft Edge WebView2 Runtime to make calls." : "Could not start call media.") + "\n" + ex.Message);
                     EndRemote();
                 }
@@ -182,7 +186,7 @@ namespace Snout {
         private void Finish(string message) {
             // Clearing the ready flag makes later polls queue signals instead of posting them to a
             // disposed view.
-            _timer.Stop(); _ready = false;
+            _timer.Stop(); _ready = false; _ended = true;
             if (_web != null) { _web.Dispose(); _web = null; }
             _landing.BringToFront(); _accept.Visible = false; _status.Text = message;
         }

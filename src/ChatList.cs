@@ -290,7 +290,8 @@ namespace Snout
             base.OnMouseMove(e);
             if (_dragging)
             {
-                int content = _items.Count * RowHeight;
+                // A list emptied during the drag has no content; 1 keeps the division defined.
+                int content = Math.Max(1, _items.Count * RowHeight);
                 int thumb = Math.Max(Ui.Scale(40), (int)((long)ClientSize.Height * ClientSize.Height / content));
                 int travel = Math.Max(1, ClientSize.Height - thumb);
                 // The thumb formula from Thumb() is reused here so mouse pixels map back to

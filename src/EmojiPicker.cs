@@ -29,6 +29,9 @@ namespace Snout
             ShowInTaskbar = false;
             BackColor = Ui.Panel;
             DoubleBuffered = true;
+            // Keeps the docked grid and button one pixel off the edge, where OnPaint draws the
+            // outline; the final ClientSize adds these 2 px to each side's length.
+            Padding = new Padding(1);
             ClientSize = new Size(Ui.Scale(372), Ui.Scale(284));
 
             FlowLayoutPanel grid = new FlowLayoutPanel
@@ -83,7 +86,7 @@ namespace Snout
             // after the Fill grid. Otherwise the grid would cover it.
             Controls.Add(media);
             // The extra 38 px, from 284 to 322, is the height of the media button.
-            ClientSize = new Size(Ui.Scale(372), Ui.Scale(322));
+            ClientSize = new Size(Ui.Scale(372) + 2, Ui.Scale(322) + 2);
 
             // Clicking anywhere outside the popup dismisses it.
             Deactivate += delegate { Close(); };

@@ -1133,8 +1133,10 @@ namespace Snout
 
         /// <summary>
         /// Returns messages from the user's chats that are newer than since, or were edited or
-        /// deleted after it, at most 400, in stored order. Seq in the result is the server's
-        /// current counter even when the list was capped at 400.
+        /// deleted after it, at most 400, oldest change first (a message's change is its Seq, or
+        /// its UpdatedSeq once edited or deleted). Seq in the result is the server's current
+        /// counter, or, when the list was capped at 400, the last change returned, so the next
+        /// sync brings the rest.
         /// </summary>
         private static SyncResult SyncFor(ServerUser me, long since)
         {
@@ -1151,10 +1153,12 @@ namespace Snout
                     continue;
                 }
                 updates.Add(PublicMessage(message));
-                if (updates.Count >= 400)
-                {
-                    break;
-                }
+            }
+            updates.Sort(delegate(MessageDto a, MessageDto b) { return Math.Max(a.Seq, a.UpdatedSeq).CompareTo(Math.Max(b.Seq, b.UpdatedSeq)); });
+            if (updates.Count > 400)
+            {
+                updates.RemoveRange(400, updates.Count - 400);
+                return new SyncResult { Seq = Math.Max(updates[399].Seq, updates[399].UpdatedSeq), Messages = updates };
             }
             return new SyncResult { Seq = _store.Seq, Messages = updates };
         }

@@ -64,6 +64,9 @@ namespace Snout
             ForeColor = Ui.Text;
             Font = Ui.Body;
             MinimumSize = new Size(940, 620);
+            // The 5 px margin keeps the docked panels off the edges, so the edge hit test in
+            // WndProc gets the mouse there; a maximized window drops it with its resize edges.
+            Padding = new Padding(5);
             DoubleBuffered = true;
             KeyPreview = true;
             StartPosition = FormStartPosition.CenterScreen;
@@ -95,9 +98,15 @@ namespace Snout
 
             Shown += OnShown;
             FormClosing += OnFormClosing;
+            Activated += delegate
+            {
+                ChatDto open = FindChat(_activeChatId);
+                if (open != null && open.Unread > 0) MarkReadAsync(open.Id);
+            };
             Resize += delegate
             {
                 CloseDrawer();
+                Padding = new Padding(WindowState == FormWindowState.Maximized ? 0 : 5);
                 UpdateColumns();
                 if (_maxButton != null)
                 {
@@ -515,21 +524,20 @@ namespace Snout
                 }
                 // Notifications and read-marking respond only to messages from others that are
                 // newer than the previous sync point and not deleted. Edits and deletions of older
-                // messages update the view silently.
+                // messages update the view silently. A message in the open chat is notified too
+                // while the window has no focus (Notify checks that).
                 if (!mine && message.Seq > since && !message.Deleted)
                 {
                     anyIncoming = true;
-                    if (message.ChatId != _activeChatId)
-                    {
-                        Notify(message);
-                    }
+                    Notify(message);
                 }
             }
             if (messages.Count > 0)
             {
                 // A read mark reloads the chat list itself once it is stored, so the open chat
-                // shows no unread badge.
-                if (anyIncoming && _activeChatId != null)
+                // shows no unread badge. Without focus the open chat stays unread until the
+                // window is activated again.
+                if (anyIncoming && _activeChatId != null && ContainsFocus)
                 {
                     MarkReadAsync(_activeChatId);
                 }
@@ -1058,6 +1066,8 @@ namespace Snout
         private void ShowAccountMenu(Control anchor)
         {
             ContextMenuStrip menu = new DarkMenu();
+            // Disposed after the click on an item has run, so menus do not pile up.
+            menu.Closed += delegate { SafeInvoke(menu.Dispose); };
             menu.Items.Add("Profile settings", null, delegate { OnSettings(null, EventArgs.Empty); });
             menu.Items.Add("Change password", null, delegate { ChangePassword(); });
             menu.Items.Add(new ToolStripSeparator());

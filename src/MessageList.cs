@@ -343,6 +343,8 @@ namespace Snout
             if (row == null) return;
             MessageDto message = row.Message;
             ContextMenuStrip menu = new DarkMenu();
+            // Disposed after the click on an item has run, so menus do not pile up.
+            menu.Closed += delegate { BeginInvoke(new MethodInvoker(menu.Dispose)); };
             menu.Items.Add("Reply", null, delegate { Raise(ReplyRequested, message); });
             if (row.Mine && !message.Deleted)
             {

@@ -263,14 +263,15 @@ namespace Snout
                 string json;
                 lock (SerializerSync) json = Serializer.Serialize(body);
                 payload = Encoding.UTF8.GetBytes(json);
-                // The body is written now, so the request is sent before GetResponse is called.
                 request.ContentLength = payload.Length;
-                using (var stream = request.GetRequestStream()) stream.Write(payload, 0, payload.Length);
             }
 
             HttpWebResponse response = null;
             try
             {
+                // The body is written here, before GetResponse, so a connection that fails while
+                // sending it is reported like one that fails while waiting for the answer.
+                if (payload != null) using (var stream = request.GetRequestStream()) stream.Write(payload, 0, payload.Length);
                 response = (HttpWebResponse)request.GetResponse();
             }
             catch (WebException error)

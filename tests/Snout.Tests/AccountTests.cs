@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Snout.Tests
@@ -43,6 +45,13 @@ namespace Snout.Tests
             other.Logout();
             Assert.Equal(401, Status(() => other.Me()));
             Assert.Equal(name, api.Me().Username);
+
+            // A server that is not there is reported as such, also for a call with a body.
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Assert.Equal(0, Status(() => new SnoutApi("http://127.0.0.1:" + port).Login(name, "another1")));
         }
 
         // Everyone starts with the welcome chat; a new chat with a message goes above it, with
@@ -87,6 +96,13 @@ namespace Snout.Tests
             MessageListResult older = b.Messages(chat, newest.Messages[0].Seq, 3);
             Assert.False(older.HasMore);
             Assert.Equal(new[] { "m0", "m1" }, older.Messages.Select(m => m.Text));
+
+            // A backlog past the cap of 400 comes in two syncs, none of it lost.
+            since = b.Sync(long.MaxValue).Seq;
+            for (int i = 0; i < 401; i++) a.Send(chat, "n" + i);
+            SyncResult first = b.Sync(since);
+            Assert.Equal(400, first.Messages.Count);
+            Assert.Equal("n400", b.Sync(first.Seq).Messages.Single().Text);
         }
 
         // A new display name is on the server and on the messages already sent.

@@ -46,5 +46,22 @@ namespace Snout.Tests
                 Assert.Equal("edited", shown[2].Text);
             }
         }
+
+        // A filter that empties the list while the scrollbar thumb is held leaves the drag at
+        // the top instead of failing on the next mouse move.
+        [Fact]
+        public void ChatListDragSurvivesAnEmptiedList()
+        {
+            using (ChatList list = new ChatList { Size = new System.Drawing.Size(300, 200) })
+            {
+                list.SetChats(Enumerable.Range(0, 20).Select(i => new ChatDto { Id = "c" + i, PeerName = "P" + i }).ToList(), null);
+                MethodInfo down = typeof(ChatList).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo move = typeof(ChatList).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
+                down.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 298, 10, 0) });
+                list.SetChats(new List<ChatDto>(), null);
+                move.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 0, 298, 60, 0) });
+                Assert.Equal(0, list.Count);
+            }
+        }
     }
 }

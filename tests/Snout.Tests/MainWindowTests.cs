@@ -50,6 +50,9 @@ namespace Snout.Tests
                 other.Send(chat, "hello");
                 WaitFor(() => list.Count == 2 && form.Text == "Snout (1)");
 
+                // The window's edge is its own, for resizing, not a docked panel's.
+                Assert.Null(form.GetChildAtPoint(new System.Drawing.Point(2, form.ClientSize.Height / 2)));
+
                 All(list.Parent).OfType<FieldBox>().Single().Value = "ola";
                 Assert.Equal(1, list.Count);
 
@@ -87,6 +90,20 @@ namespace Snout.Tests
                 WaitFor(() => list.SelectedChat.LastText == "two");
                 Assert.Equal(0, list.SelectedChat.Unread);
                 Assert.Equal(title, form.Text);
+
+                // Without focus, it stays unread until the window is activated again.
+                using (Form elsewhere = new Form())
+                {
+                    elsewhere.Show();
+                    elsewhere.Activate();
+                    WaitFor(() => !form.ContainsFocus);
+                    other.Send(chat, "three");
+                    WaitFor(() => list.SelectedChat.LastText == "three");
+                    Assert.Equal(1, api.Chats().Single(c => c.Id == chat).Unread);
+                }
+                // Mono raises no activation without a window manager, so the test raises it.
+                typeof(Form).GetMethod("OnActivated", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { EventArgs.Empty });
+                WaitFor(() => list.SelectedChat.Unread == 0 && api.Chats().Single(c => c.Id == chat).Unread == 0);
             }
         }
     }
