@@ -1,7 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Net.WebSockets;
 
 namespace Snout {
     sealed class HttpError : Exception {

@@ -1,8 +1,5 @@
-using System;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 
 namespace Snout {
     sealed class ServerUser {
