@@ -447,9 +447,8 @@ namespace Snout
                 // text the user had before the edit began. An empty result removes the entry
                 // rather than storing an empty draft.
                 string text = _editing != null ? (_beforeEdit ?? "") : _input.Text;
-                var left = text;   // only drafts, not edits or empty boxes
-                if (left.Length == 0) _drafts.Remove(_chat.Id);
-                else _drafts[_chat.Id] = left;
+                if (text.Length == 0) _drafts.Remove(_chat.Id);
+                else _drafts[_chat.Id] = text;
             }
         }
 

@@ -43,7 +43,6 @@ namespace Snout
             };
             foreach (string glyph in Glyphs)
             {
-                string value = glyph;
                 Button button = new EmojiButton(glyph)
                 {
                     Text = glyph,
@@ -60,7 +59,7 @@ namespace Snout
                 button.Click += delegate
                 {
                     // Picked is raised before Close, while the popup is still open.
-                    if (Picked != null) Picked(value);
+                    if (Picked != null) Picked(glyph);
                     Close();
                 };
                 grid.Controls.Add(button);

@@ -453,15 +453,13 @@ namespace Snout
 
             Dictionary<string, string> args = ParseQuery(query);
 
-            object result;
             try
             {
                 // One request at a time touches the store. This also covers the Seq increments and
                 // SaveStore, which are not safe to run concurrently.
                 lock (Sync)
                 {
-                    result = Route(method, path, args, headers, body);
-                    return JsonResponse(200, result);
+                    return JsonResponse(200, Route(method, path, args, headers, body));
                 }
             }
             catch (HttpError http)
@@ -560,8 +558,7 @@ namespace Snout
 
             if (method == "POST" && path == "/api/chats")
             {
-                string peer = Required(input, "PeerId");
-                return OpenChat(me, peer);
+                return OpenChat(me, Required(input, "PeerId"));
             }
 
             if (method == "GET" && path == "/api/chats")

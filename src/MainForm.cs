@@ -1296,7 +1296,7 @@ namespace Snout
             try
             {
                 if (IsDisposed || !IsHandleCreated) return;
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             catch
             {
