@@ -465,11 +465,11 @@ namespace Snout
             }
             else
             {
-                string left;
-                _drafts.TryGetValue(chatId, out left);
+                string draft;
+                _drafts.TryGetValue(chatId, out draft);
                 // For another chat, the text is merged into that chat's stored draft the same way;
                 // with no draft, it is stored alone.
-                _drafts[chatId] = text + (!string.IsNullOrEmpty(left) ? Environment.NewLine + left : "");
+                _drafts[chatId] = text + (!string.IsNullOrEmpty(draft) ? Environment.NewLine + draft : "");
             }
         }
 

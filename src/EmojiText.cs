@@ -26,13 +26,13 @@ namespace Snout {
             Archive = new ZipArchive(stream, ZipArchiveMode.Read);
             foreach (ZipArchiveEntry entry in Archive.Entries) {
                 if (!entry.Name.EndsWith(".png", StringComparison.Ordinal)) continue;
-                StringBuilder key = new StringBuilder();
-                foreach (string part in Path.GetFileNameWithoutExtension(entry.Name).Split('-')) key.Append(char.ConvertFromUtf32(int.Parse(part, NumberStyles.HexNumber)));
-                string value = key.ToString().Replace("\uFE0F", "");
-                Entries[value] = entry;
+                StringBuilder sequence = new StringBuilder();
+                foreach (string part in Path.GetFileNameWithoutExtension(entry.Name).Split('-')) sequence.Append(char.ConvertFromUtf32(int.Parse(part, NumberStyles.HexNumber)));
+                string key = sequence.ToString().Replace("\uFE0F", "");
+                Entries[key] = entry;
                 // Longest key in chars plus four of slack, so a match window can also cover up to
                 // four U+FE0F selectors that are removed before lookup.
-                _maxLength = Math.Max(_maxLength, key.Length + 4);
+                _maxLength = Math.Max(_maxLength, sequence.Length + 4);
             }
         }
 
@@ -68,7 +68,7 @@ namespace Snout {
             // first, which is not guaranteed to be the least recent.
             if (Images.Count >= 256) {
                 string oldest = null;
-                foreach (string value in Images.Keys) { oldest = value; break; }
+                foreach (string cachedKey in Images.Keys) { oldest = cachedKey; break; }
                 Images[oldest].Dispose();
                 Images.Remove(oldest);
             }
@@ -80,10 +80,10 @@ namespace Snout {
             Layout layout = new Layout();
             int x = 0;
             int y = 0;
-            int emoji = Ui.Scale(20);
+            int emojiSize = Ui.Scale(20);
             // Every line is tall enough for an emoji or the font, whichever is larger, plus two
             // scaled pixels.
-            int lineHeight = Math.Max(font.Height, emoji) + Ui.Scale(2);
+            int lineHeight = Math.Max(font.Height, emojiSize) + Ui.Scale(2);
             text = (text ?? "").Replace("\r", "");
             for (int index = 0; index < text.Length; ) {
                 if (text[index] == '\n') { layout.Width = Math.Max(layout.Width, x); x = 0; y += lineHeight; index++; continue; }
@@ -93,18 +93,18 @@ namespace Snout {
                 if (match != null) word = null; else {
                     int start = index++;
                     if (!char.IsWhiteSpace(text[start])) {
-                        int end;
+                        int emojiLength;
                         // A word runs until whitespace or the start of an emoji, stepping by
                         // surrogate pairs so a pair is never split.
                         while (index < text.Length && !char.IsWhiteSpace(text[index])) {
-                            if (Match(text, index, out end) != null) break;
+                            if (Match(text, index, out emojiLength) != null) break;
                             index += char.IsSurrogatePair(text, index) ? 2 : 1;
                         }
                     }
                     word = text.Substring(start, index - start);
                 }
                 if (match != null) index += length;
-                int width = match == null ? Advance(word, font, lineHeight) : emoji + Ui.Scale(2);
+                int width = match == null ? Advance(word, font, lineHeight) : emojiSize + Ui.Scale(2);
                 // A word wider than the whole line is broken into text elements and wrapped one
                 // element at a time.
                 if (width > maxWidth && word != null) {
@@ -146,9 +146,9 @@ namespace Snout {
             }
         }
 
-        static int Advance(string text, Font font, int line) {
+        static int Advance(string text, Font font, int lineHeight) {
             const TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-            Size proposed = new Size(int.MaxValue, line);
+            Size proposed = new Size(int.MaxValue, lineHeight);
             // Measures with a trailing '|' and subtracts its width, so trailing spaces count; e.g.
             // 30 for "ab|" minus 4 for "|" gives 26.
             return Math.Max(0, TextRenderer.MeasureText(text + "|", font, proposed, flags).Width - TextRenderer.MeasureText("|", font, proposed, flags).Width);

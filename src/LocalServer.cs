@@ -1372,10 +1372,10 @@ namespace Snout
 
         private static string TokenOf(Dictionary<string, string> headers)
         {
-            string direct;
-            if (headers.TryGetValue("x-snout-token", out direct))
+            string token;
+            if (headers.TryGetValue("x-snout-token", out token))
             {
-                return direct.Trim();
+                return token.Trim();
             }
             return string.Empty;
         }

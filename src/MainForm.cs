@@ -1135,16 +1135,16 @@ namespace Snout
                 {
                     return;
                 }
-                // Despite the name, this is the new name from the dialog. The server is called
-                // only when it is non-empty and differs from the current name.
-                string nameBefore = form.DisplayNameValue;
+                // The server is called only when the new name is non-empty and differs from the
+                // current name.
+                string newName = form.DisplayNameValue;
                 form.ApplyTo(_settings);
                 Ui.SetAccent(_settings.Accent);
                 SettingsStore.Save(_settings);
                 ApplySettings();
-                if (!string.IsNullOrEmpty(nameBefore) && nameBefore != (_me != null ? _me.DisplayName : _settings.DisplayName))
+                if (!string.IsNullOrEmpty(newName) && newName != (_me != null ? _me.DisplayName : _settings.DisplayName))
                 {
-                    ApplyDisplayName(nameBefore);
+                    ApplyDisplayName(newName);
                 }
             }
         }

@@ -172,9 +172,9 @@ namespace Snout
             // As in the cache, the stream must stay open with its image. Both are tracked so
             // ClearImages can free them. If decoding fails, the stream is disposed and the
             // exception ends the whole load.
-            var bytes = new MemoryStream(Convert.FromBase64String(full.Data));
-            try { var image = Image.FromStream(bytes); _streams.Add(bytes); _images.Add(image); tile.Image = image; }
-            catch { bytes.Dispose(); throw; }
+            var stream = new MemoryStream(Convert.FromBase64String(full.Data));
+            try { var image = Image.FromStream(stream); _streams.Add(stream); _images.Add(image); tile.Image = image; }
+            catch { stream.Dispose(); throw; }
         }
         private async void Upload(object sender, EventArgs e)
         {
